@@ -46,7 +46,7 @@ namespace Evrerel
       // A non-blank configured Scope overrides the argument.
       scope = string.IsNullOrWhiteSpace(this._authSetting.Scope) ? scope : this._authSetting.Scope;
       // GetOrCreateAsync is not atomic, so concurrent misses may each post to the token endpoint.
-      return await this._cache.GetOrCreateAsync<EvrerelToken>((object) key, (Func<ICacheEntry, Task<EvrerelToken>>) (async entry =>
+      return await this._cache.GetOrCreateAsync<EvrerelToken>(key, async entry =>
       {
         List<KeyValuePair<string, string>> postData = new List<KeyValuePair<string, string>>()
         {
@@ -55,22 +55,21 @@ namespace Evrerel
           new KeyValuePair<string, string>("client_id", this._authSetting.ClientId),
           new KeyValuePair<string, string>("client_secret", this._authSetting.Password)
         };
-        FormUrlEncodedContent content = new FormUrlEncodedContent((IEnumerable<KeyValuePair<string, string>>) postData);
+        FormUrlEncodedContent content = new FormUrlEncodedContent(postData);
         using (HttpClient client = new HttpClient())
         {
-          HttpResponseMessage response = await client.PostAsync(this._authSetting.AuthService, (HttpContent) content);
+          HttpResponseMessage response = await client.PostAsync(this._authSetting.AuthService, content);
           if (response.IsSuccessStatusCode)
           {
             string resultJson = await response.Content.ReadAsStringAsync();
             // A missing access_token makes the indexer return null and ToString throw. expires_in
             // must be numeric, because the explicit double conversion throws otherwise.
-            JsonObject jsonObject = JsonNode.Parse(resultJson, new JsonNodeOptions?(), new JsonDocumentOptions()).AsObject();
+            JsonObject jsonObject = JsonNode.Parse(resultJson).AsObject();
             EvrerelToken ot = new EvrerelToken();
             ot.AccessToken = jsonObject["access_token"].ToString();
             // refresh_token is optional and stays null when absent.
             ot.RefreshToken = jsonObject["refresh_token"]?.ToString();
-            JsonObject json = jsonObject;
-            ot.ExprireIn = (double) (double) json["expires_in"];
+            ot.ExprireIn = (double) jsonObject["expires_in"];
             // An empty token is rejected with the server's error field when it has one. The
             // exception escapes the factory, so no token is returned.
             if (string.IsNullOrEmpty(ot.AccessToken))
@@ -79,22 +78,17 @@ namespace Evrerel
               throw new Exception(error);
             }
             // ExpireTime is based on the local clock.
-            ot.ExpireTime = (DateTimeOffset) DateTime.Now.AddSeconds(ot.ExprireIn);
+            ot.ExpireTime = DateTime.Now.AddSeconds(ot.ExprireIn);
             // The entry expires 30 s before the token, so a cached token is never handed out at
             // the very edge of its life. For example, expires_in 3600 gives 3570 s. A value of 30
             // or less gives a non-positive span, which the setter rejects.
-            entry.AbsoluteExpirationRelativeToNow = new TimeSpan?(TimeSpan.FromSeconds(ot.ExprireIn - 30.0));
+            entry.AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(ot.ExprireIn - 30.0);
             return ot;
           }
           // Non-success responses throw with the status code and the response body.
-          object[] objArray = new object[2]
-          {
-            (object) response.StatusCode,
-            (object) await response.Content.ReadAsStringAsync()
-          };
-          throw new Exception(string.Format("获取Token出错，错误：{0}-{1}", objArray));
+          throw new Exception(string.Format("获取Token出错，错误：{0}-{1}", response.StatusCode, await response.Content.ReadAsStringAsync()));
         }
-      }));
+      });
     }
 
     public Task<T?> HttpAuthGetAsync<T>(string url)
