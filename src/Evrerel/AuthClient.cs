@@ -93,12 +93,12 @@ namespace Evrerel
 
     public Task<T?> HttpAuthGetAsync<T>(string url)
     {
-      return this.HttpAuthGetAsync<T>(url, (Dictionary<string, string>) null);
+      return this.HttpAuthGetAsync<T>(url, null);
     }
 
     public Task<string?> HttpAuthGetAsync(string url)
     {
-      return this.HttpAuthGetAsync<string>(url, (Dictionary<string, string>) null);
+      return this.HttpAuthGetAsync<string>(url, null);
     }
 
     /// <summary>
@@ -130,18 +130,18 @@ namespace Evrerel
           return default (T);
         // For string, T is the raw body. Any other T is deserialized with default System.Text.Json
         // options, which are case-sensitive, and an empty body throws JsonException.
-        return typeof (T) == typeof (string) ? (T) Convert.ChangeType((object) r, typeof (T)) : JsonSerializer.Deserialize<T>(r);
+        return typeof (T) == typeof (string) ? (T) Convert.ChangeType(r, typeof (T)) : JsonSerializer.Deserialize<T>(r);
       }
     }
 
     public Task<T?> HttpAuthPostAsync<T>(string url, object? data = null)
     {
-      return this.HttpAuthPostAsync<T>(url, data, (Dictionary<string, string>) null);
+      return this.HttpAuthPostAsync<T>(url, data, null);
     }
 
     public Task<string?> HttpAuthPostAsync(string url, object? data = null)
     {
-      return this.HttpAuthPostAsync<string>(url, data, (Dictionary<string, string>) null);
+      return this.HttpAuthPostAsync<string>(url, data, null);
     }
 
     public async Task<T?> HttpAuthPostAsync<T>(
@@ -163,24 +163,24 @@ namespace Evrerel
             _client.DefaultRequestHeaders.Add(header.Key, header.Value);
         }
         // A null payload is sent as {} rather than an empty body.
-        StringContent content = data == null ? new StringContent(JsonSerializer.Serialize((object) new { }), Encoding.UTF8, "application/json") : new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, "application/json");
-        HttpResponseMessage response = await _client.PostAsync(url, (HttpContent) content);
+        StringContent content = data == null ? new StringContent(JsonSerializer.Serialize(new { }), Encoding.UTF8, "application/json") : new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, "application/json");
+        HttpResponseMessage response = await _client.PostAsync(url, content);
         response.EnsureSuccessStatusCode();
         string r = await response.Content.ReadAsStringAsync();
         if (r == null)
           return default (T);
-        return typeof (T) == typeof (string) ? (T) Convert.ChangeType((object) r, typeof (T)) : JsonSerializer.Deserialize<T>(r);
+        return typeof (T) == typeof (string) ? (T) Convert.ChangeType(r, typeof (T)) : JsonSerializer.Deserialize<T>(r);
       }
     }
 
     public Task<T?> HttpGetAsync<T>(string url)
     {
-      return this.HttpGetAsync<T>(url, (Dictionary<string, string>) null);
+      return this.HttpGetAsync<T>(url, null);
     }
 
     public Task<string?> HttpGetAsync(string url)
     {
-      return this.HttpGetAsync<string>(url, (Dictionary<string, string>) null);
+      return this.HttpGetAsync<string>(url, null);
     }
 
     /// <summary>
@@ -200,7 +200,7 @@ namespace Evrerel
         string r = await response.Content.ReadAsStringAsync();
         if (r == null)
           return default (T);
-        return typeof (T) == typeof (string) ? (T) Convert.ChangeType((object) r, typeof (T)) : JsonSerializer.Deserialize<T>(r);
+        return typeof (T) == typeof (string) ? (T) Convert.ChangeType(r, typeof (T)) : JsonSerializer.Deserialize<T>(r);
       }
     }
 
@@ -211,7 +211,7 @@ namespace Evrerel
 
     public Task<T?> HttpPostAsync<T>(string url, object? data = null)
     {
-      return this.HttpPostAsync<T>(url, data, (Dictionary<string, string>) null);
+      return this.HttpPostAsync<T>(url, data, null);
     }
 
     public async Task<T?> HttpPostAsync<T>(
@@ -229,13 +229,13 @@ namespace Evrerel
           foreach (KeyValuePair<string, string> header in headers)
             _client.DefaultRequestHeaders.Add(header.Key, header.Value);
         }
-        StringContent content = data == null ? new StringContent(JsonSerializer.Serialize((object) new { }), Encoding.UTF8, "application/json") : new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, "application/json");
-        HttpResponseMessage response = await _client.PostAsync(url, (HttpContent) content);
+        StringContent content = data == null ? new StringContent(JsonSerializer.Serialize(new { }), Encoding.UTF8, "application/json") : new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, "application/json");
+        HttpResponseMessage response = await _client.PostAsync(url, content);
         response.EnsureSuccessStatusCode();
         string r = await response.Content.ReadAsStringAsync();
         if (r == null)
           return default (T);
-        return typeof (T) == typeof (string) ? (T) Convert.ChangeType((object) r, typeof (T)) : JsonSerializer.Deserialize<T>(r);
+        return typeof (T) == typeof (string) ? (T) Convert.ChangeType(r, typeof (T)) : JsonSerializer.Deserialize<T>(r);
       }
     }
   }
