@@ -15,21 +15,21 @@ namespace Example
     {
       IAuthClient client = new ServiceCollection()
         .AddMemoryCache()
-        .Configure<AuthenticationSetting>((Action<AuthenticationSetting>) (setting =>
+        .Configure<AuthenticationSetting>(setting =>
         {
           setting.AuthService = args[0];
           setting.ClientId = args[1];
           setting.Password = args[2];
           setting.Scope = args[3];
-        }))
+        })
         .AddAuthHttpClient()
         .BuildServiceProvider()
         .GetRequiredService<IAuthClient>();
       string baseUrl = args[4];
       Console.WriteLine(await client.HttpAuthGetAsync(baseUrl + "/api/orders"));
-      Console.WriteLine(await client.HttpAuthPostAsync(baseUrl + "/api/orders", (object) new { Item = "book", Quantity = 2 }));
+      Console.WriteLine(await client.HttpAuthPostAsync(baseUrl + "/api/orders", new { Item = "book", Quantity = 2 }));
       Console.WriteLine(await client.HttpGetAsync(baseUrl + "/public/status"));
-      Console.WriteLine(await client.HttpPostAsync(baseUrl + "/public/status", (object) new { Ping = "hello" }));
+      Console.WriteLine(await client.HttpPostAsync(baseUrl + "/public/status", new { Ping = "hello" }));
     }
   }
 }

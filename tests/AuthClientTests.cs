@@ -56,13 +56,13 @@ namespace Evrerel.Tests
     {
       return new ServiceCollection()
         .AddMemoryCache()
-        .Configure<AuthenticationSetting>((Action<AuthenticationSetting>) (setting =>
+        .Configure<AuthenticationSetting>(setting =>
         {
           setting.AuthService = this._base + "/connect/token";
           setting.ClientId = "demo";
           setting.Password = secret;
           setting.Scope = scope;
-        }))
+        })
         .AddAuthHttpClient()
         .BuildServiceProvider()
         .GetRequiredService<IAuthClient>();
@@ -86,7 +86,7 @@ namespace Evrerel.Tests
     [Fact]
     public async Task AuthPost_SendsPayloadAsJsonAndDeserializesAnswer()
     {
-      Echo? echo = await this.Client().HttpAuthPostAsync<Echo>(this._base + "/api/orders", (object) new { Item = "book", Quantity = 2 });
+      Echo? echo = await this.Client().HttpAuthPostAsync<Echo>(this._base + "/api/orders", new { Item = "book", Quantity = 2 });
       Assert.Equal("POST", echo!.method);
       Assert.Equal("orders", echo.scope);
       Assert.Equal("{\"Item\":\"book\",\"Quantity\":2}", echo.body);
@@ -105,7 +105,7 @@ namespace Evrerel.Tests
     [Fact]
     public async Task Post_SendsPayloadAsJsonAndNoToken()
     {
-      Echo echo = AuthClientTests.Parse(await this.Client().HttpPostAsync(this._base + "/public/status", (object) new { Ping = "hello" }));
+      Echo echo = AuthClientTests.Parse(await this.Client().HttpPostAsync(this._base + "/public/status", new { Ping = "hello" }));
       Assert.Equal("POST", echo.method);
       Assert.Equal("{\"Ping\":\"hello\"}", echo.body);
       Assert.False(echo.headers.ContainsKey("Authorization"));
